@@ -331,7 +331,7 @@ public class Runner : MonoBehaviour
 
         ImagesFailed++;
 
-        if (ImagesDownloaded == Downloaders.Length)
+        if (ImagesDownloaded + ImagesFailed == Downloaders.Length)
         {
             Progress = 1;
             DownloadBarText.text = "Download Complete";
@@ -363,7 +363,7 @@ public class Runner : MonoBehaviour
 
         Debug.LogFormat ("Images downloaded {0}, Images in total {1}", ImagesDownloaded, Downloaders.Length);
 
-        if (ImagesDownloaded == Downloaders.Length)
+        if (ImagesDownloaded + ImagesFailed == Downloaders.Length)
         {
             Progress = 1;
             StartCoroutine (PopdownDownloadWindow ());
