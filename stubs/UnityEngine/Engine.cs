@@ -171,7 +171,7 @@ namespace UnityEngine
                 if (!behaviour._destroyed && behaviour._started) Call (behaviour, "Update");
             }
 
-            foreach (var routine in _routines.ToArray ())
+            foreach ((MonoBehaviour Owner, IEnumerator Body, int Frame) routine in _routines.ToArray ())
             {
                 // A yield of null waits for the next frame, any other instruction until it is done.
                 bool ready = (routine.Body.Current as YieldInstruction)?.Done ?? routine.Frame < Time.frameCount;
