@@ -53,12 +53,15 @@ public static class TileServer
             return;
         }
 
+        byte red = (byte)(8 * int.Parse (match.Groups[3].Value));
+        byte green = (byte)(8 * int.Parse (match.Groups[4].Value));
+        byte blue = (byte)(40 * product + time.Minute);
         byte[] pixels = new byte[512 * 512 * 3];
         for (int i = 0; i < pixels.Length; i += 3)
         {
-            pixels[i] = (byte)(8 * int.Parse (match.Groups[3].Value));
-            pixels[i + 1] = (byte)(8 * int.Parse (match.Groups[4].Value));
-            pixels[i + 2] = (byte)(40 * product + time.Minute);
+            pixels[i] = red;
+            pixels[i + 1] = green;
+            pixels[i + 2] = blue;
         }
 
         MemoryStream jpg = new MemoryStream ();
