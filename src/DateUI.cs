@@ -50,12 +50,11 @@ public class DateUI : MonoBehaviour
     }
 
     /// <summary>
-    /// Drops the minute to its 10-minute step, so 14:37 becomes 14:30. Seconds and ticks are left
-    /// as they are.
+    /// Drops the time to its 10-minute step, so 14:37:20 becomes 14:30:00.
     /// </summary>
     DateTime RoundMinute (DateTime source)
     {
-        TimeSpan roundTimeSpan = new TimeSpan (0, source.Minute % 10, 0);
+        TimeSpan roundTimeSpan = new TimeSpan (source.Ticks % (TimeSpan.TicksPerMinute * 10));
         return source - roundTimeSpan;
     }
 

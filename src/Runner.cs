@@ -93,15 +93,15 @@ public class Runner : MonoBehaviour
             return;
         }
 
-        Downloading = true;
-
-        StartCoroutine (PopupDownloadWindow ());
-
         int year = int.Parse (StartYear.text);
         int month = int.Parse (StartMonth.text);
         int day = int.Parse (StartDay.text);
         int hour = int.Parse (StartHour.text);
         int minute = int.Parse (StartMinute.text);
+
+        Downloading = true;
+
+        StartCoroutine (PopupDownloadWindow ());
 
         string[][] urls = Scrape.GetTileURLs (
             Scrape.Datasets[DatasetDropdown.value],
@@ -137,10 +137,6 @@ public class Runner : MonoBehaviour
     {
         if (Downloading) return;
 
-        Downloading = true;
-
-        StartCoroutine (PopupDownloadWindow ());
-
         int year = int.Parse (StartYear.text);
         int month = int.Parse (StartMonth.text);
         int day = int.Parse (StartDay.text);
@@ -153,6 +149,10 @@ public class Runner : MonoBehaviour
         int maxHour = int.Parse (EndHour.text);
         int maxMinute = int.Parse (EndMinute.text);
 
+        Downloading = true;
+
+        StartCoroutine (PopupDownloadWindow ());
+
         List<int[]> dates = new List<int[]> ();
         List<Dataset> datasets = new List<Dataset> ();
 
@@ -163,7 +163,7 @@ public class Runner : MonoBehaviour
             // month, day or hour, where it stops at the end value.
             for (int j = month; j <= maxMonth || (j <= 12 && i < maxYear); j++)
             {
-                for (int k = day; k <= maxDay || (k <= GetDaysInMonth (i, j) && (j < maxMonth || i < maxYear)); k++)
+                for (int k = day; k <= GetDaysInMonth (i, j) && (k <= maxDay || j < maxMonth || i < maxYear); k++)
                 {
                     for (int l = hour; l <= maxHour || (l < 24 && (k < maxDay || (j < maxMonth || i < maxYear))); l++)
                     {
@@ -279,9 +279,9 @@ public class Runner : MonoBehaviour
 
     IEnumerator DisplayFeedback ()
     {
-        // ImagesDownloaded doubles as the index of the image in flight, so the loop stops before
-        // the index runs past the array.
-        while (ImagesDownloaded < Downloaders.Length && !Aborted)
+        // The images done, downloaded or failed, double as the index of the image in flight, so
+        // the loop stops before the index runs past the array.
+        while (ImagesDownloaded + ImagesFailed < Downloaders.Length && !Aborted)
         {
             Progress = 0;
 
@@ -290,18 +290,18 @@ public class Runner : MonoBehaviour
                 // This takes the whole images done plus the current image's fraction, divided by
                 // the total. For example, 2 done with the current one half finished out of 4 gives
                 // 0.625.
-                Progress = (ImagesDownloaded + Downloaders[ImagesDownloaded].Progress) / (float)Downloaders.Length;
+                Progress = (ImagesDownloaded + ImagesFailed + Downloaders[ImagesDownloaded + ImagesFailed].Progress) / (float)Downloaders.Length;
             }
 
             ImageDownloadBar.rectTransform.offsetMin = new Vector2(-2, 2);
             // The bar's right edge moves from -DownloadBarWidth at 0 to 2 at 1. The width had 4
             // pixels removed in Awake to allow for the 2-pixel insets on both sides.
-            ImageDownloadBar.rectTransform.offsetMax = new Vector2(Mathf.Lerp (-DownloadBarWidth, 2, Downloaders[ImagesDownloaded].Progress), -2);
+            ImageDownloadBar.rectTransform.offsetMax = new Vector2(Mathf.Lerp (-DownloadBarWidth, 2, Downloaders[ImagesDownloaded + ImagesFailed].Progress), -2);
 
             TotalDownloadBar.rectTransform.offsetMin = new Vector2(-2, 2);
             TotalDownloadBar.rectTransform.offsetMax = new Vector2(Mathf.Lerp (-DownloadBarWidth, 2, Progress), -2);
 
-            DownloadBarText.text = "Downloading Image " + (ImagesDownloaded + 1) + " of " + Downloaders.Length;
+            DownloadBarText.text = "Downloading Image " + (ImagesDownloaded + ImagesFailed + 1) + " of " + Downloaders.Length;
             if (ImagesFailed > 0) DownloadBarText.text += " (" + ImagesFailed + " failed)";
 
             yield return null;

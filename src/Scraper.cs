@@ -69,8 +69,8 @@ public class Scraper : MonoBehaviour
         string resultYear = string.Empty + year;
         string resultDay = (day < 10) ? ("0" + day) : (string.Empty + day);
         string resultHour = (hour < 10) ? ("0" + hour) : (string.Empty + hour);
-        // Unlike GetTimeString, the minute here is neither floored nor padded; 5 shows as ":5".
-        string resultMinute = (minute == 0) ? "00" : (string.Empty + minute);
+        // Unlike GetTimeString, the minute here is not floored; 5 shows as ":05".
+        string resultMinute = (minute < 10) ? ("0" + minute) : (string.Empty + minute);
 
         return GetMonthString (month) + " " + resultDay + ", " + resultYear
             + " - " + resultHour + ":" + resultMinute;

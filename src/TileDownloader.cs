@@ -38,6 +38,7 @@ public class TileDownloader : MonoBehaviour
             return;
 
         URL = WebURL;
+        Aborted = false;
         Downloading = true;
         StartCoroutine(RunDownload(WebURL));
     }
@@ -55,7 +56,7 @@ public class TileDownloader : MonoBehaviour
     /// </summary>
     IEnumerator RunDownload(String WebURL)
     {
-        WWW Downloader = new WWW(WebURL);
+        using WWW Downloader = new WWW(WebURL);
         yield return Downloader;
 
         if (!string.IsNullOrEmpty(Downloader.error))
@@ -75,9 +76,7 @@ public class TileDownloader : MonoBehaviour
         //Wait a random amount of time before accepting the tile.
         yield return new WaitForSeconds(UnityEngine.Random.Range(0f, 5f));
 
-        // Aborted is not checked here, so a cancelled download that succeeded still reports
-        // completion after the delay; only the error report is silenced.
-        if (OnDownloadComplete != null)
+        if (OnDownloadComplete != null && !Aborted)
             OnDownloadComplete(this);
         Downloading = false;
     }

@@ -39,11 +39,15 @@ public class JobTests : IDisposable
     [Fact]
     public void OneImage_IsSavedWithEachTileInItsPlace ()
     {
+        Runner runner = Find<Runner> ("Runner");
         Program.Do ("pick 0");
+        Program.Do ("type StartDay");
+        Program.Do ("click Download");
+        Program.Do ("click DownloadRange");
+        Assert.False (runner.Downloading);
+
         Program.Do ("click StartNewest");
         string time = Shown ("Start");
-
-        Runner runner = Find<Runner> ("Runner");
         Program.Do ("click Download");
         RunUntil (() => Find<Image> ("Image (71)").sprite != null);
         RunUntil (() => Find<Runner> ("Runner") != runner);
@@ -88,7 +92,7 @@ public class JobTests : IDisposable
         Type ("Start", DateTime.UtcNow.AddDays (1));
         Runner runner = Find<Runner> ("Runner");
         Program.Do ("click Download");
-        RunUntil (() => Find<Text> ("DownloadBarText").text.EndsWith ("(1 failed)"));
+        RunUntil (() => Find<Text> ("ErrorText").text != string.Empty);
         Assert.Matches (@"^404 Not Found\(from tile \[\d, \d\]\)$", Find<Text> ("ErrorText").text);
         RunUntil (() => Find<Runner> ("Runner") != runner);
         Assert.Empty (Directory.GetFileSystemEntries (_folder));
@@ -96,7 +100,12 @@ public class JobTests : IDisposable
         Find<Scraper> ("Runner").Datasets[2].URLBase = "unserved";
         Program.Do ("pick 5");
         Program.Do ("click StartNewest");
-        Download ("Download");
+        runner = Find<Runner> ("Runner");
+        Program.Do ("click Download");
+        RunUntil (() => Find<Text> ("DownloadBarText").text.StartsWith ("Downloading Image 4 of 5"));
+        Assert.Equal ("Downloading Image 4 of 5 (1 failed)", Find<Text> ("DownloadBarText").text);
+        Assert.StartsWith ("Visible", Find<Text> ("CurrentImageText").text);
+        RunUntil (() => Find<Runner> ("Runner") != runner);
         Assert.Equal (4, Directory.GetFiles (_folder, "*.jpg", SearchOption.AllDirectories).Length);
         Assert.False (Directory.Exists (Path.Combine (_folder, "Water Vapor")));
     }
@@ -137,6 +146,24 @@ public class JobTests : IDisposable
         Program.Load ();
         Engine.Frame ();
         Assert.Equal (_folder, Find<InputField> ("SavePath").text);
+    }
+
+    [Fact]
+    public void TileDownloader_AnAbortSilencesItsDownload_TillTheNextStart ()
+    {
+        TileDownloader tile = new GameObject ("Tile").AddComponent<TileDownloader> ();
+        int reports = 0;
+        tile.OnDownloadComplete += caller => reports++;
+        tile.OnDownloadError += caller => reports++;
+
+        tile.StartDownload (_server + "truecolor/Himawari/202401010000/5/23/17.jpg");
+        tile.Abort ();
+        RunUntil (() => !tile.Downloading);
+        Assert.Equal (0, reports);
+
+        tile.StartDownload (_server + "unserved");
+        RunUntil (() => !tile.Downloading);
+        Assert.Equal (1, reports);
     }
 
     [Fact]

@@ -116,7 +116,7 @@ namespace UnityEngine
     /// <summary>
     /// Sends its GET at once, off the frame loop.
     /// </summary>
-    public class WWW : YieldInstruction
+    public class WWW : YieldInstruction, IDisposable
     {
         static readonly HttpClient _client = new HttpClient ();
 
@@ -132,6 +132,13 @@ namespace UnityEngine
         public string error => _request.IsFaulted ? _request.Exception.InnerException.Message : null;
 
         public Texture2D texture => Texture2D.FromJPG (_request.Result);
+
+        /// <summary>
+        /// Nothing is left to free: Fetch releases the response as soon as it has been read.
+        /// </summary>
+        public void Dispose ()
+        {
+        }
 
         static async Task<byte[]> Fetch (string url)
         {
