@@ -16,7 +16,7 @@ public class ImageDownloader : MonoBehaviour
     public TileCompletedDelegate OnTileComplete;
 
     [Range(0, 1)] public float Progress;
-    [Range(0, 72)] public int DownloadedImages;
+    [Range(0, 72)] public int DownloadedTiles;
 
     public string Error;
 
@@ -77,7 +77,7 @@ public class ImageDownloader : MonoBehaviour
         {
             // Completion is counted, not checked per slot, so each tile has to report completion
             // exactly once for the count to reach 72.
-            if (DownloadedImages == 72)
+            if (DownloadedTiles == 72)
             {
                 Completed = true;
                 SaveImage (AssembleFinalImage ());
@@ -238,7 +238,7 @@ public class ImageDownloader : MonoBehaviour
 
     void HandleTileComplete (TileDownloader Caller)
     {
-        DownloadedImages++;
+        DownloadedTiles++;
         // Each tile adds 1/72. Runner waits for Progress to reach 1, and callers also set it to 1
         // directly when they are done or have failed.
         Progress += 1f / 72f;
