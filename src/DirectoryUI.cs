@@ -23,7 +23,7 @@ public class DirectoryUI : MonoBehaviour
         PlayerPrefs.SetString ("SavePath", PathInput.text);
         foreach (Button button in DisableOnEmpty)
         {
-            button.interactable = (string.IsNullOrEmpty (PathInput.text)) ? false : true;
+            button.interactable = !string.IsNullOrEmpty (PathInput.text);
         }
     }
 }

@@ -290,7 +290,7 @@ public class Runner : MonoBehaviour
                 // This takes the whole images done plus the current image's fraction, divided by
                 // the total. For example, 2 done with the current one half finished out of 4 gives
                 // 0.625.
-                Progress = (ImagesDownloaded + ImagesFailed + Downloaders[ImagesDownloaded + ImagesFailed].Progress) / (float)Downloaders.Length;
+                Progress = (ImagesDownloaded + ImagesFailed + Downloaders[ImagesDownloaded + ImagesFailed].Progress) / Downloaders.Length;
             }
 
             ImageDownloadBar.rectTransform.offsetMin = new Vector2(-2, 2);

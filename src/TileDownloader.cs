@@ -11,8 +11,8 @@ public class TileDownloader : MonoBehaviour
 
     public delegate void TileDownloaderDelegate(TileDownloader Caller);
 
-    public TileDownloader.TileDownloaderDelegate OnDownloadComplete;
-    public TileDownloader.TileDownloaderDelegate OnDownloadError;
+    public TileDownloaderDelegate OnDownloadComplete;
+    public TileDownloaderDelegate OnDownloadError;
 
     public string URL;
     public int XPos, YPos;
